@@ -88,14 +88,15 @@ namespace ModbusDemo {
                 for (ushort i = 0; i < SaveFramDialog.MaxChannelCount; i++) {
                     // Bit i of the bitmask marks channel i. Only the lower MaxChannelCount bits
                     // are used.
+                    Active_Channel[i] = false;
                     if ((Active_Channels_Bitmask & (1 << i)) > 0) {
                         if (i == 0) {
                             textBox1.Text += "CH" + i.ToString();
                         } else {
                             textBox1.Text += ",CH" + i.ToString();
                         }
-                        // Entries are only ever set to true here and never back to false. After a
-                        // refresh, a channel that was active earlier stays marked.
+                        // Each read clears the entry first, so after a refresh only the channels of
+                        // the current bitmask are marked.
                         Active_Channel[i] = true;
                     }
                 }
@@ -332,14 +333,13 @@ namespace ModbusDemo {
                 // alle gepufferten Samples in CSV umwandeln + abspeichern:
                 string LineSave = "";
                 int Sample = 0;
-                // The outer loop runs ToReadSampleCount - 1 times, and the inner loop stops once
-                // Sample reaches that same bound. As a result, the last received sample never
-                // reaches the file. Once the samples are used up, the remaining lines contain only
-                // ";" separators.
-                for (int SampleIdx=0; SampleIdx < ToReadSampleCount - 1; SampleIdx++) {
+                // Each line has one slot per channel, the active ones filled with the next samples
+                // in order. No line is written once the samples are used up; with no channel active
+                // the loop still ends after ToReadSampleCount lines.
+                for (int SampleIdx=0; (SampleIdx < ToReadSampleCount) && (Sample < ToReadSampleCount); SampleIdx++) {
                     // Achtung: aktive Kanäle anhänge bzw. skippen wenn nicht aktiv / auslesen aktiv!
-                    for (int Kanal = 0; (Kanal < MaxChannelCount) && (Sample < ToReadSampleCount - 1); Kanal++) {
-                        if (Active_Channel[Kanal] == true) {
+                    for (int Kanal = 0; Kanal < MaxChannelCount; Kanal++) {
+                        if ((Active_Channel[Kanal] == true) && (Sample < ToReadSampleCount)) {
                             LineSave += RecievedSamples[Sample].ToString("F8") + ";";
                             Sample++;                       // weiterzählen
                         } else {

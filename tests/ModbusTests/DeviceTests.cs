@@ -40,6 +40,8 @@ namespace ModbusTests
                 }
                 finally
                 {
+                    // Channels 0 and 2 again, for the tests after this one.
+                    ModBus.SendRequest(new F06_WriteHoldingReg(1, 755, 5), 2000);
                     ModBus.CloseSocket();
                 }
             });
@@ -97,6 +99,34 @@ namespace ModbusTests
                 f => f is SaveFramDialog && Do(() => TypeAndClick(f, "textBox2", "abc", "button1")),
                 AnswerMessage("Fehler", "Sampleanzahl inkorrekt!", DialogResult.OK),
                 f => f is SaveFramDialog && Do(f.Close));
+        }
+
+        [Fact]
+        public void SaveFramDialog_SavesAllSamplesFromZeroAndFollowsANewBitmask()
+        {
+            string first = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".csv");
+            string second = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".csv");
+            ModbusMaster master = null;
+            Func<Form, bool> yes = AnswerMessage("Frage", "Achtung der Fram-Lesepointer", DialogResult.Yes);
+            Func<Form, bool> done = AnswerMessage("Info", "Auslesevorgang abgeschlossen", DialogResult.OK);
+            try
+            {
+                // The read pointer is not 0, and the bitmask changes to channel 1 after the dialog has read it.
+                ShowDialog(ModBus => { master = ModBus; Write(ModBus, 758, 7); Write(ModBus, 759, 0); },
+                    f => f is SaveFramDialog && Do(() => { Write(master, 755, 2); TypeAndClick(f, "textBox2", "100", "button1"); }),
+                    AnswerSaveFile(first), yes, done,
+                    f => f is SaveFramDialog && Do(() => TypeAndClick(f, "textBox2", "100", "button1")),
+                    AnswerSaveFile(second), yes, done,
+                    f => f is SaveFramDialog && Do(f.Close));
+
+                Assert.Equal(Enumerable.Range(0, 50).Select(k => k.ToString("F8") + ";;" + (k + 0.5f).ToString("F8") + ";;;;;"), File.ReadAllLines(first));
+                Assert.Equal(Enumerable.Range(0, 100).Select(k => ";" + (k / 2.0f).ToString("F8") + ";;;;;;"), File.ReadAllLines(second));
+            }
+            finally
+            {
+                File.Delete(first);
+                File.Delete(second);
+            }
         }
 
         static bool Do(Action action)

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
@@ -21,22 +22,38 @@ namespace ModbusTests
         public const int DevicePort = 20000;
         public const string AdapterName = "veth-modbus";
 
+        static readonly BlockingCollection<Action> UiWork = new BlockingCollection<Action>();
+
         /// <summary>
-        /// Runs the steps on a thread of their own, as Program.Main runs the dialogs, and hands on what they throw;
-        /// steps that hang for a minute fail the test.
+        /// One thread runs all dialogs, as Program.Main's does: Mono's Windows Forms hands the BackgroundWorker's
+        /// events to the thread that first showed a form.
         /// </summary>
-        public static void OnUiThread(Action steps)
+        static UserAtScreen()
         {
-            ExceptionDispatchInfo error = null;
             Thread thread = new Thread(() =>
             {
-                try { steps(); }
-                catch (Exception ex) { error = ExceptionDispatchInfo.Capture(ex); }
+                foreach (Action work in UiWork.GetConsumingEnumerable()) work();
             });
             thread.IsBackground = true;
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
-            if (!thread.Join(60000)) throw new TimeoutException("Dialog blieb offen: " + TopForm()?.Text);
+        }
+
+        /// <summary>
+        /// Runs the steps on the dialogs' thread and hands on what they throw; steps that hang for a minute fail
+        /// the test.
+        /// </summary>
+        public static void OnUiThread(Action steps)
+        {
+            ExceptionDispatchInfo error = null;
+            ManualResetEventSlim finished = new ManualResetEventSlim();
+            UiWork.Add(() =>
+            {
+                try { steps(); }
+                catch (Exception ex) { error = ExceptionDispatchInfo.Capture(ex); }
+                finally { finished.Set(); }
+            });
+            if (!finished.Wait(60000)) throw new TimeoutException("Dialog blieb offen: " + TopForm()?.Text);
             if (error != null) error.Throw();
         }
 
