@@ -19,8 +19,6 @@ namespace ModbusDemo {
                 ModBus = new ModbusMaster(args[0], true, Convert.ToInt32(args[1]), true);
             }
             Application.Run(new SaveFramDialog(ModBus, Convert.ToByte(args[2])));
-            ModBus.CloseSocket();
-            ModBus.CloseComPort();
         }
     }
 }
