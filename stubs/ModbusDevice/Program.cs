@@ -78,7 +78,7 @@ namespace ModbusDevice
             {
                 if (address == SampleReg)
                 {
-                    uint readPointer = BitConverter.ToUInt32(BitConverter.GetBytes(Regs[758] | Regs[759] << 16), 0);
+                    uint readPointer = (uint)(Regs[758] | Regs[759] << 16);
                     for (int i = 0; i < value / 2; i++)
                         SetWords(SampleReg + 2 * i, BitConverter.GetBytes((readPointer + i) / 2.0f));
                     SetWords(758, BitConverter.GetBytes(readPointer + (uint)(value / 2)));
