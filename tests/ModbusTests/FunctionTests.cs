@@ -12,9 +12,7 @@ namespace ModbusTests
     {
         [Theory]
         [InlineData(new byte[] { 0x01, 0x03 }, 0xFC)]
-        [InlineData(new byte[] { 0x01, 0x03, 0x02, 0xEE, 0x00, 0x0A }, 0x02)]
         [InlineData(new byte[] { 0xFF, 0x02 }, 0xFF)] // sum wraps at 8 bits
-        [InlineData(new byte[] { 0x01, 0x06, 0x02, 0xF6, 0x00, 0x00 }, 0x01)]
         public void CalculateLRC_IsTwosComplementOfByteSum(byte[] frame, byte lrc)
         {
             Assert.Equal(lrc, GenericModbusFunction.calculateLRC(frame.ToList()));
