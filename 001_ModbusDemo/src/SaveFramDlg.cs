@@ -138,13 +138,13 @@ namespace ModbusDemo {
                 if (Fram_Write_SampleAdr != 0) {
                     // The file name carries the time, channel count, rates and positions. If the
                     // write position is 0, the total is written as "unknown".
-                    FileDialog.FileName = DateTime.Now.ToShortDateString() + "_" + dateiNameZeitstempel +
+                    FileDialog.FileName = DateTime.Now.ToShortDateString().Replace('/', '-') + "_" + dateiNameZeitstempel +
                         "_ChanCount=" + this.Active_Channel_Count.ToString() +
                         "_Tfs=" + this.Total_Samplerate.ToString("F2") + "_Cfs=" + this.Channel_Samplerate.ToString("F2") +
                         "_FileSamples=" + textBox2.Text + "_TotalSamples=" + Fram_Write_SampleAdr.ToString() +
                         "_StartSample=" + this.Fram_Read_SampleAdr.ToString() + "_Sens_Data.csv";
                 } else {
-                    FileDialog.FileName = DateTime.Now.ToShortDateString() + "_" + dateiNameZeitstempel +
+                    FileDialog.FileName = DateTime.Now.ToShortDateString().Replace('/', '-') + "_" + dateiNameZeitstempel +
                         "_ChanCount=" + this.Active_Channel_Count.ToString() +
                         "_Tfs=" + this.Total_Samplerate.ToString("F2") + "_Cfs=" + this.Channel_Samplerate.ToString("F2") +"_FileSamples=" +
                         textBox2.Text + "_TotalSamples=unknown" + "_StartSample=" + this.Fram_Read_SampleAdr.ToString() + "_Sens_Data.csv";
@@ -190,8 +190,8 @@ namespace ModbusDemo {
                     }
                 }
                 
-                // Any earlier worker gets a cancel request before it is replaced. The new worker
-                // is started without waiting for the old one to stop.
+                // Any earlier worker gets a cancel request before it is replaced. After a cancel the
+                // button stays disabled until the old worker has finished.
                 if (bw != null) {
                     if (bw.IsBusy == true) {
                         bw.CancelAsync();
@@ -203,7 +203,7 @@ namespace ModbusDemo {
                 bw.DoWork += new DoWorkEventHandler(bw_DoWork);
                 bw.RunWorkerCompleted += new RunWorkerCompletedEventHandler(bw_RunWorkerCompleted);
                 bw.ProgressChanged += new ProgressChangedEventHandler(bw_ProgressChanged);
-                bw.RunWorkerAsync();
+                bw.RunWorkerAsync(textBox2.Text);
                 this.button1.Text = ButtonCancelText;
             } else {                        // cancel progress
                 if (bw != null) {
@@ -212,6 +212,8 @@ namespace ModbusDemo {
                     }
                 }
                 this.button1.Text = ButtonStartText;
+                // Disabled until the cancelled worker has finished, so that no second one is started.
+                this.button1.Enabled = false;
             }
         }
 
@@ -227,12 +229,15 @@ namespace ModbusDemo {
 
         private void bw_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e) {
             this.button1.Text = ButtonStartText;
+            this.button1.Enabled = true;
             // The data is read again after the transfer so that the shown read pointer reflects
             // what the sensor has advanced.
             updateDialogData();
             // The completion message is skipped on cancel and also after a failed request, because
-            // both of those paths set e.Cancel.
-            if (e.Cancelled!=true){
+            // both of those paths set e.Cancel. An exception in the worker is shown as an error.
+            if (e.Error != null) {
+                MessageBox.Show("Fehler beim Auslesevorgang: " + e.Error.Message, "Fehler", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            } else if (e.Cancelled!=true){
                 MessageBox.Show("Auslesevorgang abgeschlossen", "Info", MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
         }
@@ -245,14 +250,14 @@ namespace ModbusDemo {
             uint ToReadSampleCount;
 
             try {
-                ToReadSampleCount = Convert.ToUInt32(textBox2.Text);
+                ToReadSampleCount = Convert.ToUInt32(e.Argument);
             } catch {
                 // If the text cannot be parsed here, the count falls back to 4096. The click
                 // handler shows an error for that same input before the worker is started.
                 ToReadSampleCount = 4096;  //Auto 4k Blöcke, da Logger APP in 4k SRAM's abspeichert
             }
             // A count of 0 returns before the timer or the file is created. The click handler
-            // already rejects 0, but this method reads textBox2 again on its own.
+            // already rejects 0, and hands the text of textBox2 on as the argument.
             if (ToReadSampleCount==0) return; // auch bei 1 ok !
             
             System.Timers.Timer HzTimer = new System.Timers.Timer();
@@ -263,6 +268,7 @@ namespace ModbusDemo {
 
             Stopwatch sw = Stopwatch.StartNew();
 
+            using (HzTimer)
             using (StreamWriter outputFile = new StreamWriter(CurrentSavedFilename)) {
 
                 outputFile.AutoFlush = true;    //schreibe immer jede Zeile zeitgleich raus

@@ -142,11 +142,13 @@ namespace ModbusLib
                 expectedAnswerSize += 1; 
                 expectedAnswerSize += 2; //LRC
                 expectedAnswerSize += 2; //crlf
-                // Both buffers are cleared before sending so that a late reply from an earlier
-                // request is not counted in this frame's length.
+                // Both buffers are cleared and the handle is reset before sending so that a late
+                // reply from an earlier request is neither counted in this frame's length nor
+                // taken as its answer.
                 expectingAnswer = true;
                 rxModbusData.Clear();
                 rxDataRaw.Clear();
+                WaitHandle.Reset();
                 Stopwatch reqElapsedTime = new Stopwatch();
                 reqElapsedTime.Start();
                 Console.WriteLine("tx:");
@@ -199,19 +201,27 @@ namespace ModbusLib
             {
                 if (useAsciiMode)
                 {
-                    if (rxDataRaw[0] != 0x3a) throw new Exception("Wrong Ascii Frame Start!");
-                    Console.WriteLine("rx:");
-                    foreach (byte b in rxDataRaw)
-                        Console.Write(((char)(b)));
-                        
-                    // Starts after ':' and decodes character pairs through the LRC pair, leaving
-                    // out CR LF, so the LRC ends up as the last binary byte.
-                    for (int i = 0; i < expectedAnswerSize - 3; i += 2)
+                    // A malformed frame (e.g. line noise) is dropped here, on the port's event
+                    // thread, so the request times out instead of the process ending.
+                    try
                     {
-                        rxModbusData.Add(Byte.Parse(asciiEnc.GetString(new byte[] { rxDataRaw[1 + i], rxDataRaw[2 + i] }), System.Globalization.NumberStyles.HexNumber));
+                        if (rxDataRaw[0] != 0x3a) throw new Exception("Wrong Ascii Frame Start!");
+                        Console.WriteLine("rx:");
+                        foreach (byte b in rxDataRaw)
+                            Console.Write(((char)(b)));
+                            
+                        // Starts after ':' and decodes character pairs through the LRC pair, leaving
+                        // out CR LF, so the LRC ends up as the last binary byte.
+                        for (int i = 0; i < expectedAnswerSize - 3; i += 2)
+                        {
+                            rxModbusData.Add(Byte.Parse(asciiEnc.GetString(new byte[] { rxDataRaw[1 + i], rxDataRaw[2 + i] }), System.Globalization.NumberStyles.HexNumber));
 
+                        }
+                        WaitHandle.Set();
                     }
-                    WaitHandle.Set();
+                    catch (Exception)
+                    {
+                    }
 
                 }
             }
@@ -232,13 +242,20 @@ namespace ModbusLib
             {
                 if (useAsciiMode)
                 {
-                    if (rxDataRaw[0] != 0x3a) throw new Exception("Wrong Ascii Frame Start!");
-                    for (int i = 0; i < expectedAnswerSize - 3; i += 2)
+                    // As for serial, a malformed frame is dropped and the request times out.
+                    try
                     {
-                        rxModbusData.Add(Byte.Parse(asciiEnc.GetString(new byte[] { rxDataRaw[1 + i], rxDataRaw[2 + i] }), System.Globalization.NumberStyles.HexNumber));
+                        if (rxDataRaw[0] != 0x3a) throw new Exception("Wrong Ascii Frame Start!");
+                        for (int i = 0; i < expectedAnswerSize - 3; i += 2)
+                        {
+                            rxModbusData.Add(Byte.Parse(asciiEnc.GetString(new byte[] { rxDataRaw[1 + i], rxDataRaw[2 + i] }), System.Globalization.NumberStyles.HexNumber));
 
+                        }
+                        WaitHandle.Set();
                     }
-                    WaitHandle.Set();
+                    catch (Exception)
+                    {
+                    }
 
                 }
             }

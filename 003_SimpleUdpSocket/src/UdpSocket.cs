@@ -95,14 +95,34 @@ namespace SimpleUdpSocket
             IPEndPoint e = ((UdpState)ar.AsyncState).e;
 
 
-            byte[] receiveBytes = u.EndReceive(ar, ref e);
-
+            byte[] receiveBytes = null;
+            try
+            {
+                receiveBytes = u.EndReceive(ar, ref e);
+            }
+            catch (SocketException)
+            {
+                // E.g. an ICMP "port unreachable" for an earlier send: this datagram is lost, and
+                // reception goes on.
+            }
+            catch (ObjectDisposedException)
+            {
+                // closeSocket came after the check above; BeginReceive below ends the loop.
+            }
 
 
             // The next receive is queued before the event is raised, so a slow or throwing handler
-            // does not stop reception.
-            u.BeginReceive(new AsyncCallback(ReceiveCallback), new UdpState(u, null));
-
+            // does not stop reception. Once the client is closed, closeSocket is signalled instead.
+            try
+            {
+                u.BeginReceive(new AsyncCallback(ReceiveCallback), new UdpState(u, null));
+            }
+            catch (ObjectDisposedException)
+            {
+                isClosed = true;
+                return;
+            }
+            if (receiveBytes == null) return;
 
             // Drops the "%scope" suffix of a link-local address, e.g. "fe80::1%12" becomes
             // "fe80::1".

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using ModbusDemo;
@@ -62,6 +63,9 @@ namespace ModbusTests
                 Assert.Equal(1000u, GenericModbusFunction.Uint32FromRegs(r[6], r[7]));
 
                 Write(ModBus, 758, 7);
+                // A reply that comes after its request has timed out is not taken for the next one's.
+                while (ModBus.SendRequest(new F03_ReadHoldingRegs(1, 750, 10), 0)) { }
+                Thread.Sleep(500);
                 F03_ReadHoldingRegs pointer = new F03_ReadHoldingRegs(1, 758, 2);
                 Assert.True(ModBus.SendRequest(pointer, 2000));
                 Assert.Equal(new ushort[] { 7, 0 }, pointer.ReceivedRegContents);
@@ -117,6 +121,10 @@ namespace ModbusTests
                     AnswerSaveFile(first), yes, done,
                     f => f is SaveFramDialog && Do(() => TypeAndClick(f, "textBox2", "100", "button1")),
                     AnswerSaveFile(second), yes, done,
+                    // A file that can't be created is reported as an error.
+                    f => f is SaveFramDialog && Do(() => TypeAndClick(f, "textBox2", "100", "button1")),
+                    AnswerSaveFile(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString(), "x.csv")), yes,
+                    AnswerMessage("Fehler", "Fehler beim Auslesevorgang", DialogResult.OK),
                     f => f is SaveFramDialog && Do(f.Close));
 
                 Assert.Equal(Enumerable.Range(0, 50).Select(k => k.ToString("F8") + ";;" + (k + 0.5f).ToString("F8") + ";;;;;"), File.ReadAllLines(first));
