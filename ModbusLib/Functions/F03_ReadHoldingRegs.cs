@@ -28,7 +28,7 @@ namespace ModbusLib.Functions
         public override void parseReceivedBytes(List<byte> rxedBytes)
         {
             if (rxedBytes[0] != this.SlaveAddress) throw new Exception("Wrong Slave Address for this Parser!");
-            if (rxedBytes[1] != 3) throw new Exception("Wrong FunctionNum for this Parser!");
+            if (rxedBytes[1] != this.FunctionNumber) throw new Exception("Wrong FunctionNum for this Parser!");
             byte byteCount = rxedBytes[2];
             ReceivedRegContents = new List<ushort>();
 

@@ -20,7 +20,7 @@ namespace ModbusLib.Functions
         public override void parseReceivedBytes(List<byte> rxedBytes)
         {
             if (rxedBytes[0] != this.SlaveAddress) throw new Exception("Wrong Slave Address for this Parser!");
-            if (rxedBytes[1] != 6) throw new Exception("Wrong FunctionNum for this Parser!");
+            if (rxedBytes[1] != this.FunctionNumber) throw new Exception("Wrong FunctionNum for this Parser!");
 
             // The reply echoes the register address high byte first at indices 2 and 3.
             if (BitConverter.ToUInt16(new byte[2] { rxedBytes[3], rxedBytes[2] }, 0) != RegAddress) throw new Exception("Wrong adresses echoed!");
