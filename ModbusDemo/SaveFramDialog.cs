@@ -170,11 +170,10 @@ namespace ModbusDemo {
                     if (MyResult == DialogResult.Yes) {
                         // lösche Fram Lesepointer/Read_SampleAdr
                         ushort Adr = 758;
-                        uint ZeroUint = 0;
                         // The 32-bit zero is split into two registers, which are written one after
                         // the other with two single-register writes to 758 and 759. If the first
                         // write fails, the second is not sent.
-                        ushort[] uintReg = GenericModbusFunction.Uint32ToRegs(ZeroUint); 
+                        ushort[] uintReg = GenericModbusFunction.Uint32ToRegs(0);
                         F06_WriteHoldingReg FunctionOut = new F06_WriteHoldingReg(SlaveAdr, Adr, uintReg[0]);
                         if (this.ModBus.SendRequest(FunctionOut, 2000) == true) {
                             FunctionOut = new F06_WriteHoldingReg(SlaveAdr, (ushort)(Adr + 1), uintReg[1]);
@@ -278,7 +277,6 @@ namespace ModbusDemo {
                 SamplesGot = 0;
                 LastSekSamplesGot=0;
                 uint SamplesToRequest= 0;
-                ushort StartAdr;
 
                 // Each pass reads at most 62 samples, and the loop ends once SamplesGot reaches
                 // the requested count. For 100 samples that means one request of 62 and one of 38.
@@ -294,9 +292,7 @@ namespace ModbusDemo {
                     // Every block is read from the same register, 798, and not from increasing
                     // addresses. The sensor itself moves its read pointer forward with each read,
                     // so the order of the blocks is kept by the device.
-                    StartAdr = ROOT_NONVOL_CMD_REG;
-
-                    F03_ReadHoldingRegs FunctionOut = new F03_ReadHoldingRegs(SlaveAdr, StartAdr, (ushort)(SamplesToRequest * 2));
+                    F03_ReadHoldingRegs FunctionOut = new F03_ReadHoldingRegs(SlaveAdr, ROOT_NONVOL_CMD_REG, (ushort)(SamplesToRequest * 2));
                     if (ModBus.SendRequest(FunctionOut, 1000) == true) {
                         // empfangene Bytes aneinanderhängen:
                         for (int SampleReadIdx = 0; SampleReadIdx < SamplesToRequest; SampleReadIdx++) {
@@ -304,7 +300,7 @@ namespace ModbusDemo {
                         }
                         SamplesGot += SamplesToRequest;
                     }else{
-						e.Result=(object)false;
+						e.Result=false;
                         e.Cancel = true;
 						// The writer must be closed before File.Delete, otherwise the open handle
 						// would block the delete. The partial CSV is removed so that no truncated
@@ -317,7 +313,7 @@ namespace ModbusDemo {
                     // Cancellation is only checked after a block has finished, so a cancel can
                     // take up to one request timeout to take effect.
                     if (worker.CancellationPending == true) {
-                        e.Result = (object)false;
+                        e.Result = false;
                         e.Cancel = true;
                         outputFile.Close();         //schließe zuvor File bevor es gelöscht werden kann!
                         File.Delete(CurrentSavedFilename);  //lösche file > exception
@@ -327,11 +323,11 @@ namespace ModbusDemo {
                     // SamplesPerSec stays at 0 until the 10 s timer fires for the first time, so
                     // until then the rate is shown as "?".
                     if (SamplesPerSec != 0.0) {
-                        worker.ReportProgress((int)(((float)SamplesGot / (float)ToReadSampleCount) * 100), "(" + String.Format("{0:mm\\:ss}", sw.Elapsed) + ") Samples: " + SamplesGot.ToString() + "/" +
+                        worker.ReportProgress((int)(((float)SamplesGot / ToReadSampleCount) * 100), "(" + String.Format("{0:mm\\:ss}", sw.Elapsed) + ") Samples: " + SamplesGot.ToString() + "/" +
                             ToReadSampleCount + " Rate: " + SamplesPerSec.ToString("F0") +
                             "Hz ");
                     } else {
-                        worker.ReportProgress((int)(((float)SamplesGot / (float)ToReadSampleCount) * 100), "(" + String.Format("{0:mm\\:ss}", sw.Elapsed) + ") Samples: " + SamplesGot.ToString() + "/" +
+                        worker.ReportProgress((int)(((float)SamplesGot / ToReadSampleCount) * 100), "(" + String.Format("{0:mm\\:ss}", sw.Elapsed) + ") Samples: " + SamplesGot.ToString() + "/" +
                                 ToReadSampleCount + " Rate: ? ");
                     }
                 }
@@ -358,7 +354,7 @@ namespace ModbusDemo {
                 outputFile.Close();
             }
             
-            e.Result = (object)true;
+            e.Result = true;
         }
 
         void HzTimer_Elapsed(object sender, ElapsedEventArgs e) {

@@ -232,7 +232,7 @@ namespace ModbusLib
             Console.WriteLine("\r\nGot " + e.rxBytes.Length.ToString() + "/" + this.expectedAnswerSize + " Bytes:");
             foreach (byte b in e.rxBytes)
             {
-                Console.Write(((char)(b)).ToString());
+                Console.Write((char)b);
                 Console.Write("[" + b.ToString("x2") + "] ");
             }
 

@@ -78,8 +78,7 @@ namespace SimpleUdpSocket
 
         public int send(IPEndPoint adr, byte[] data)
         {
-            int len = udpClient.Send(data, data.Length, adr);
-            return len;
+            return udpClient.Send(data, data.Length, adr);
         }
 
         private void ReceiveCallback(IAsyncResult ar)
@@ -126,7 +125,7 @@ namespace SimpleUdpSocket
 
             // Drops the "%scope" suffix of a link-local address, e.g. "fe80::1%12" becomes
             // "fe80::1".
-            string adrScope = (e.Address.ToString().Split('%')[0].ToString());
+            string adrScope = e.Address.ToString().Split('%')[0];
             e.Address = IPAddress.Parse(adrScope);
             if (onDataReceived != null) onDataReceived(this, new UdpRXdEventArgs(receiveBytes, e));
         }
