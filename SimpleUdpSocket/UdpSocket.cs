@@ -125,8 +125,8 @@ namespace SimpleUdpSocket
 
             // Drops the "%scope" suffix of a link-local address, e.g. "fe80::1%12" becomes
             // "fe80::1".
-            string adrScope = e.Address.ToString().Split('%')[0];
-            e.Address = IPAddress.Parse(adrScope);
+            string adrWithoutScope = e.Address.ToString().Split('%')[0];
+            e.Address = IPAddress.Parse(adrWithoutScope);
             if (onDataReceived != null) onDataReceived(this, new UdpRXdEventArgs(receiveBytes, e));
         }
     }
